@@ -116,7 +116,7 @@ internal static class ProcessHost {
                 if (count < 0
                     || count > 100000
                     || 4L + (long)count * rowSize
-                        > (long)size) {
+                        > size) {
                     throw new InvalidOperationException(
                         "NATIVE_PROCESS_UNVERIFIED");
                 }
@@ -125,20 +125,20 @@ internal static class ProcessHost {
                 for (var index = 0; index < count; index++) {
                     // Row i starts after the count field at 4 + i * rowSize; six uint fields make
                     // a row 24 bytes, so row 2 begins at offset 52.
-                    var owner = (TcpRow)Marshal.PtrToStructure(
+                    var row = (TcpRow)Marshal.PtrToStructure(
                         IntPtr.Add(table, 4 + index * rowSize),
                         typeof(TcpRow));
                     // Network-order port to host-order. The address stays
                     // in network order, so 127.0.0.1 reads as 0x0100007F.
-                    var localPort = ((int)owner.LocalPort & 0xFF) << 8 |
-                        (int)(owner.LocalPort >> 8) & 0xFF;
+                    var localPort = ((int)row.LocalPort & 0xFF) << 8 |
+                        (int)(row.LocalPort >> 8) & 0xFF;
                     // State 2 is LISTEN. As a worked port, 8080 in network order reads here as
                     // 0x901F, and swapping the two low bytes gives 0x1F90, which is 8080.
-                    if (owner.State == 2
-                        && owner.LocalAddress == 0x0100007f
+                    if (row.State == 2
+                        && row.LocalAddress == 0x0100007f
                         && localPort == port
-                        && owner.Pid > 0) {
-                        pids.Add(owner.Pid);
+                        && row.Pid > 0) {
+                        pids.Add(row.Pid);
                     }
                 }
                 // The set merges duplicate rows from one PID, so both no owner and two different

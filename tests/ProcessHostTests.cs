@@ -7,7 +7,7 @@ using Xunit;
 public class ProcessHostTests
 {
     static (int Code, string[] Lines) Run(string input, params string[] args) =>
-        Mono.Run("ProcessHost", "ProcessHost.exe", input, args);
+        Mono.Run("ProcessHost", input, args);
 
     static int FreePort()
     {

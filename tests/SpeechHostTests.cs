@@ -6,7 +6,7 @@ public class SpeechHostTests
 {
     static string[] Run(string input)
     {
-        var (code, lines) = Mono.Run("SpeechHost", "SpeechHost.exe", input);
+        var (code, lines) = Mono.Run("SpeechHost", input);
         Assert.Equal(0, code);
         return lines;
     }
